@@ -23,8 +23,8 @@ internal static class Host {
         SNet.LobbyPlayers = new List<SNet_Player> {
             new() { NickName = "Bot", IsBot = true, Lookup = 9, Slot = 3 }, new() { NickName = "Bo", Lookup = Bo.m_SteamID, Slot = 2 },
             SNet.LocalPlayer, new() { NickName = "Ana", Lookup = Ana.m_SteamID, Slot = 1 } };
-        var plugins = IL2CPPChainloader.Instance.Plugins; plugins.Clear();
-        foreach (var mod in Local) plugins[mod.Id] = new PluginInfo { Metadata = new BepInPlugin(mod.Id, mod.Name, mod.Version) };
+        IL2CPPChainloader.Instance.Plugins.Clear();
+        foreach (var mod in Local) AddPlugin(mod);
         Time.realtimeSinceStartup = 100;
     }
     internal static readonly ModEntry[] Local = {
@@ -34,6 +34,9 @@ internal static class Host {
     internal static readonly ModEntry[] AnaMods = {
         new("com.ex.audio", "Audio", "1.0.0"), new("com.ex.guns", "Guns", "1.1.0"), new("com.ex.maps", "Map Tweaks", "2.1.0"),
         new("com.ex.skins", "Skins", "3.0"), new(Plugin.Id, "confilctmodlist", "1.0.0") };
+
+    /// <summary>Lists another loaded plugin in the chainloader.</summary>
+    internal static void AddPlugin(ModEntry mod) => IL2CPPChainloader.Instance.Plugins[mod.Id] = new PluginInfo { Metadata = new BepInPlugin(mod.Id, mod.Name, mod.Version) };
 
     /// <summary>What a member's own copy of the plugin writes: the parts, then the head.</summary>
     internal static void Publish(CSteamID member, ModEntry[] mods) {

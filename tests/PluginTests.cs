@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using CellMenu;
@@ -40,14 +39,14 @@ public class LobbyInventoryTests {
         Assert.Equal("x", Head(Host.Me));
         inventory.Sample(112);
         Assert.Equal(head, Head(Host.Me));
-        IL2CPPChainloader.Instance.Plugins["com.ex.new"] = new PluginInfo { Metadata = new BepInPlugin("com.ex.new", "New", "1.0") };
+        Host.AddPlugin(new("com.ex.new", "New", "1.0"));
         inventory.Sample(113);
         Assert.NotEqual(head, Head(Host.Me));
     }
 
     [Fact]
     public void AListTooBigToSendWritesDash() {
-        IL2CPPChainloader.Instance.Plugins["com.ex.big"] = new PluginInfo { Metadata = new BepInPlugin("com.ex.big", new string('x', 20000), "1.0") };
+        Host.AddPlugin(new("com.ex.big", new string('x', 20000), "1.0"));
         inventory.Sample(100);
         Assert.Equal("-", Head(Host.Me));
         Assert.Equal("本机清单无法发送；队友看不到你的版本。", inventory.Notice);
@@ -132,7 +131,7 @@ public class DriverTests : IDisposable {
     public void PlaceholdersAndMatchesHeader() {
         Host.Publish(Host.Ana, Host.AnaMods); Host.Publish(Host.Bo, Host.AnaMods);
         IL2CPPChainloader.Instance.Plugins.Remove("com.ex.hud");
-        foreach (var mod in Host.AnaMods) IL2CPPChainloader.Instance.Plugins[mod.Id] = new PluginInfo { Metadata = new BepInPlugin(mod.Id, mod.Name, mod.Version) };
+        foreach (var mod in Host.AnaMods) Host.AddPlugin(mod);
         Plugin.ShowMatches.Value = true;
         Host.Button(bar).Press(); Engine.Frame();
         Assert.Contains(GUI.Drawn, d => d.Text == "已报告的清单中无待核对项。");
