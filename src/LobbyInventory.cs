@@ -91,21 +91,21 @@ namespace TeamModVersions {
             }
             if (lobbyId != lobby) { Reset(); lobbyId = lobby; }
 
-            var id2 = new CSteamID(lobby);
+            var lobbySteam = new CSteamID(lobby);
             var mySteam = SteamUser.GetSteamID();
-            // Despite the name, this is the local user's Steam ID; it keys the local column.
-            var ownerSteam = mySteam.m_SteamID;
-            var count = SteamMatchmaking.GetNumLobbyMembers(id2);
+            // The local user's Steam ID keys the local column.
+            var localSteam = mySteam.m_SteamID;
+            var count = SteamMatchmaking.GetNumLobbyMembers(lobbySteam);
             var members = new Dictionary<ulong, CSteamID>();
             // At most 32 members are read, and zero IDs and duplicates are dropped, so
             // members.Count can end up below count.
             for (var i = 0; i < Math.Min(count, 32); i++) {
-                var member = SteamMatchmaking.GetLobbyMemberByIndex(id2, i);
+                var member = SteamMatchmaking.GetLobbyMemberByIndex(lobbySteam, i);
                 if (member.m_SteamID != 0) members.TryAdd(member.m_SteamID, member);
             }
             // If the local user is not in the listing, it is treated as unusable and only the
             // local column is returned.
-            if (ownerSteam == 0 || !members.ContainsKey(ownerSteam)) {
+            if (localSteam == 0 || !members.ContainsKey(localSteam)) {
                 peers.Clear();
                 nextPublish = 0;
                 Notice = "Steam 大厅名单暂不可用，仅显示本机。";
@@ -119,19 +119,19 @@ namespace TeamModVersions {
                 if (outgoing is var publish && publish.HasValue) {
                     var (encoded, parts) = publish.Value;
                     string Current(CSteamID member, string key) =>
-                        SteamMatchmaking.GetLobbyMemberData(id2, member, key) ?? string.Empty;
+                        SteamMatchmaking.GetLobbyMemberData(lobbySteam, member, key) ?? string.Empty;
                     // Parts are written before the head value, so a reader that sees a new head
                     // can already fetch its parts.
                     if (Current(mySteam, "hc.tmv.v1") != encoded
                         || parts.Where((part, i) => part != Current(mySteam, InventoryWire.PartKey(i))).Any()) {
                         for (var i = 0; i < parts.Length; i++)
                             SteamMatchmaking.SetLobbyMemberData(
-                                id2, InventoryWire.PartKey(i), parts[i]);
-                        SteamMatchmaking.SetLobbyMemberData(id2, "hc.tmv.v1", encoded);
+                                lobbySteam, InventoryWire.PartKey(i), parts[i]);
+                        SteamMatchmaking.SetLobbyMemberData(lobbySteam, "hc.tmv.v1", encoded);
                     }
                 }
-                else if (SteamMatchmaking.GetLobbyMemberData(id2, mySteam, "hc.tmv.v1") != "-")
-                    SteamMatchmaking.SetLobbyMemberData(id2, "hc.tmv.v1", "-");
+                else if (SteamMatchmaking.GetLobbyMemberData(lobbySteam, mySteam, "hc.tmv.v1") != "-")
+                    SteamMatchmaking.SetLobbyMemberData(lobbySteam, "hc.tmv.v1", "-");
             }
             if (outgoing == null)
                 Notice = "本机清单无法发送；队友看不到你的版本。";
@@ -144,13 +144,13 @@ namespace TeamModVersions {
                 for (var i = 0; i < players.Count; i++) {
                     var p = players[i];
                     if (p == null || p.IsBot) continue;
-                    var key = p.IsLocal ? ownerSteam : p.Lookup;
+                    var key = p.IsLocal ? localSteam : p.Lookup;
                     if (key == 0) continue;
                     var slot = p.PlayerSlotIndex();
                     roster[key] = (slot < 0 ? int.MaxValue : slot,
                         p.IsLocal ? localName : Name(p.NickName, $"队友 {i + 1}"));
                 }
-            roster.TryAdd(ownerSteam, (player.PlayerSlotIndex(), localName));
+            roster.TryAdd(localSteam, (player.PlayerSlotIndex(), localName));
             // True only when the game's player list exists, every member Steam counted was read,
             // and each game player is among the Steam members.
             RosterConfirmed = players != null && count == members.Count
@@ -165,17 +165,17 @@ namespace TeamModVersions {
                 peers.Remove(k);
             var rows = new List<PlayerColumn>();
             foreach (var (k, (_, name)) in roster.OrderBy(p => p.Value.Slot).ThenBy(p => p.Key)) {
-                if (k == ownerSteam) { rows.Add(new PlayerColumn(k, name, local)); continue; }
+                if (k == localSteam) { rows.Add(new PlayerColumn(k, name, local)); continue; }
                 // A game player missing from the Steam listing gets a null list, which the table
                 // shows as missing data.
                 if (!members.TryGetValue(k, out var peer)) { rows.Add(new PlayerColumn(k, name, null)); continue; }
-                var encoded = SteamMatchmaking.GetLobbyMemberData(id2, peer, "hc.tmv.v1")
+                var encoded = SteamMatchmaking.GetLobbyMemberData(lobbySteam, peer, "hc.tmv.v1")
                     ?? string.Empty;
                 if (peers.TryGetValue(k, out var cached) && cached.Encoded == encoded)
                     rows.Add(new PlayerColumn(k, name, cached.Mods));
                 else if (InventoryWire.TryDecode(
                     encoded, i => SteamMatchmaking.GetLobbyMemberData(
-                        id2, peer, InventoryWire.PartKey(i)) ?? string.Empty,
+                        lobbySteam, peer, InventoryWire.PartKey(i)) ?? string.Empty,
                     out var decoded) && decoded != null) {
                     peers[k] = (encoded, decoded); rows.Add(new PlayerColumn(k, name, decoded));
                 } else { peers.Remove(k); rows.Add(new PlayerColumn(k, name, null)); }
