@@ -116,8 +116,8 @@ namespace TeamModVersions {
             // Sample once a second.
             if (now >= nextPublish) {
                 nextPublish = now + 6;
-                if (outgoing is var publish && publish.HasValue) {
-                    var (encoded, parts) = publish.Value;
+                if (outgoing.HasValue) {
+                    var (encoded, parts) = outgoing.Value;
                     string Current(CSteamID member, string key) =>
                         SteamMatchmaking.GetLobbyMemberData(lobbySteam, member, key) ?? string.Empty;
                     // Parts are written before the head value, so a reader that sees a new head
