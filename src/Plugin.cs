@@ -126,9 +126,9 @@ namespace TeamModVersions {
         }
 
         private void PlaceButton(CM_PageLoadout current) {
-            var rows = current.m_playerLobbyBars; if (rows == null) return; // Il2Cpp arrays are not .NET arrays.
-            for (var i = 0; i < rows.Length; i++) {
-                var bar = rows[i]; if (bar == null) continue; var player = bar.m_player;
+            var bars = current.m_playerLobbyBars; if (bars == null) return; // Il2Cpp arrays are not .NET arrays.
+            for (var i = 0; i < bars.Length; i++) {
+                var bar = bars[i]; if (bar == null) continue; var player = bar.m_player;
                 if (player == null || !player.IsLocal || bar.m_hasPlayerRoot == null || bar.m_inviteButton == null) continue;
                 var parent = bar.m_hasPlayerRoot.transform;
                 // The button, a copy of the invite button, is rebuilt only when missing or when
@@ -143,10 +143,10 @@ namespace TeamModVersions {
                     var rect = button.transform.TryCast<RectTransform>(); if (rect != null) rect.offsetMax = new Vector2(520, rect.offsetMax.y);
                     button.gameObject.SetActive(true);
                 }
-                var invite = parent.Find($"UI_ModListButton_{i}");
+                var modListButton = parent.Find($"UI_ModListButton_{i}");
                 // It sits 50 units above a sibling named UI_ModListButton_{i} when one exists,
                 // otherwise at a fixed offset.
-                button.transform.localPosition = invite == null ? new Vector3(-35, 540, 0) : invite.localPosition + new Vector3(0, 50, 0);
+                button.transform.localPosition = modListButton == null ? new Vector3(-35, 540, 0) : modListButton.localPosition + new Vector3(0, 50, 0);
                 return;
             }
             // Reached when no bar belongs to the local player, so no button is shown.
@@ -188,8 +188,8 @@ namespace TeamModVersions {
             Paint(new Rect(0, 0, w, 2), new Color(.34f, .63f, .80f));
             GUI.Label(new Rect(20, 12, w - 110, 31), "团队模组版本差异", heading);
             if (GUI.Button(new Rect(w - 82, 13, 64, 29), "关闭", close)) open = false;
-            var continuous = columns.Count(c => c.Mods != null);
-            GUI.Label(new Rect(20, 48, w - 40, 28), syncError ? "同步暂不可用，正在重试。" : inventory.Notice ?? $"已同步 {continuous}/{columns.Length} 人 · 仅比较已加载的 BepInEx 插件", gray);
+            var synced = columns.Count(c => c.Mods != null);
+            GUI.Label(new Rect(20, 48, w - 40, 28), syncError ? "同步暂不可用，正在重试。" : inventory.Notice ?? $"已同步 {synced}/{columns.Length} 人 · 仅比较已加载的 BepInEx 插件", gray);
             // The name column takes 32% of the width, and the rest is split evenly among players,
             // with Max(1) guarding against no columns. For w = 1180 with 4 players, name = 377.6
             // and column = 187.1.
@@ -217,7 +217,7 @@ namespace TeamModVersions {
                         continue;
                     }
                     if (diffs == 0 && y == 1) {
-                        GUI.Label(new Rect(8, top, contentWidth - 16, 28), continuous == 0 ? "暂无可比较的模组。" : "已报告的清单中无待核对项。", gray);
+                        GUI.Label(new Rect(8, top, contentWidth - 16, 28), synced == 0 ? "暂无可比较的模组。" : "已报告的清单中无待核对项。", gray);
                         continue;
                     }
                     // Rows 1 to body map to Differences[0..]; rows after the second header map to
