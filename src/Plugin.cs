@@ -69,10 +69,10 @@ namespace TeamModVersions {
         private PlayerColumn[] columns = Array.Empty<PlayerColumn>();
         private ModSections sections = new ModSections(Array.Empty<ModRow>(), Array.Empty<ModRow>());
         /// <summary>
-        /// next is the realtime second when Update works again, and zero forces it; matches and
-        /// confirmed hold the inputs of the last Matrix.Build.
+        /// next is the realtime second when Update works again, and zero forces it;
+        /// matchesShown and confirmed hold the inputs of the last Matrix.Build.
         /// </summary>
-        private float next; private bool active, open, syncError, uiError, matches, confirmed;
+        private float next; private bool active, open, syncError, uiError, matchesShown, confirmed;
         private Vector2 scroll; private Font font;
         private GUIStyle text, heading, green, red, gray, close;
 
@@ -104,10 +104,10 @@ namespace TeamModVersions {
                 var confirmedNow = inventory.RosterConfirmed;
                 // syncError forces a rebuild on the first good sample after a failure, since the
                 // failure emptied columns and sections.
-                if (syncError || showMatches != matches || confirmedNow != confirmed
+                if (syncError || showMatches != matchesShown || confirmedNow != confirmed
                     || !columns.SequenceEqual(rows)) {
                     sections = Matrix.Build(rows, showMatches, confirmedNow);
-                    columns = rows; matches = showMatches; confirmed = confirmedNow;
+                    columns = rows; matchesShown = showMatches; confirmed = confirmedNow;
                 }
                 syncError = false;
             }
